@@ -1,0 +1,34 @@
+using System.IO;
+using Docker.Core;
+
+namespace Docker.Engines.WSL2
+{
+    public class WSL2Configurator : IWSL2Configurator
+    {
+        public WSL2Configuration PrepareConfiguration(Settings settings)
+        {
+            string baseImageIso = Paths.WslBaseLinuxkitIso;
+            string additionalArgs = string.Empty;
+            string cliIso = Paths.WslCLIIso;
+            return new WSL2Configuration
+            {
+                AdditionalArgs = additionalArgs,
+                BaseImageIso = ToWslPath(baseImageIso),
+                CliIso = ToWslPath(cliIso),
+            };
+        }
+
+        /// <summary>
+        /// Maps a Windows path onto the host mount seen inside the distro, e.g. "C:\Program
+        /// Files\x.iso" becomes "/mnt/host/c/Program Files/x.iso". This assumes a drive-letter
+        /// path; a UNC path would lose its leading characters.
+        /// </summary>
+        public static string ToWslPath(string windowsPath)
+        {
+            string s = Path.GetFullPath(windowsPath);
+            string drive = s.Substring(0, 1).ToLowerInvariant();
+            string pathWithoutDrive = s.Substring(2).Replace('\\', '/');
+            return "/mnt/host/" + drive + pathWithoutDrive;
+        }
+    }
+}
