@@ -57,7 +57,7 @@ namespace Docker.Engines
 
         public async Task DoStartAsync(CancellationToken cancellationToken)
         {
-            await _daemonOptionsLoader.GetAsync(ContainerEngineMode.LINUX);
+            await _daemonOptionsLoader.GetAsync(ContainerEngineMode.Linux);
             var settings = _settingsLoader.Get();
             await _backendAPI.UpdateHostsAsync(cancellationToken).ConfigureAwait(false);
             // Stops whatever may still be running from an earlier session before creating the VM,

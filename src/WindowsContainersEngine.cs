@@ -65,7 +65,7 @@ namespace Docker.Engines
                 var settings = _settingsLoader.Get();
                 // Schedule a refresh of the /etc/hosts as Docker may need host.docker.internal
                 _backendAPI.UpdateHostsAsync(cancellationToken).Forget();
-                var daemonOptions = await _daemonOptionsLoader.GetAsync(ContainerEngineMode.WINDOWS);
+                var daemonOptions = await _daemonOptionsLoader.GetAsync(ContainerEngineMode.WindowsContainers);
                 await _backendAPI.StartWindowsContainersAsync(settings, daemonOptions, Paths.DockerCertsdDirectory, cancellationToken).ConfigureAwait(false);
                 StartProxy();
                 // Polls the backend until the Windows containers service answers as running.

@@ -1,0 +1,9 @@
+namespace Docker.ApiServices.StateMachines
+{
+    public enum EngineType
+    {
+        LinuxHyperVEngine,
+        WindowsEngine,
+        Other
+    }
+}

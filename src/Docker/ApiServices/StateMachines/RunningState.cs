@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace Docker.ApiServices.StateMachines
+{
+    public class RunningState : EngineState
+    {
+        public RunningState() : base(Task.CompletedTask)
+        {
+        }
+    }
+}

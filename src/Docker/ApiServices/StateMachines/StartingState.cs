@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace Docker.ApiServices.StateMachines
+{
+    public class StartingState : EngineState
+    {
+        public StartingState(Task transition) : base(transition)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace Docker.ApiServices.StateMachines
+{
+    public class StoppedState : EngineState
+    {
+        public StoppedState() : base(Task.CompletedTask)
+        {
+        }
+    }
+}

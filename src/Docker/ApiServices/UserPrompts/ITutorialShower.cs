@@ -1,0 +1,7 @@
+namespace Docker.ApiServices.UserPrompts
+{
+    public interface ITutorialShower
+    {
+        void Show(IElectronWindows electronWindows);
+    }
+}

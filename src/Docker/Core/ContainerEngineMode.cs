@@ -1,0 +1,9 @@
+namespace Docker.Core
+{
+    public enum ContainerEngineMode
+    {
+        Linux,
+        WindowsContainers,
+        All
+    }
+}

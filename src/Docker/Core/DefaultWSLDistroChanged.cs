@@ -1,0 +1,6 @@
+namespace Docker.Core
+{
+    public struct DefaultWSLDistroChanged
+    {
+    }
+}

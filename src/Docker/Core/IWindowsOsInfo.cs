@@ -1,0 +1,7 @@
+namespace Docker.Core
+{
+    public interface IWindowsOsInfo
+    {
+        bool CanRunWSL2 { get; }
+    }
+}

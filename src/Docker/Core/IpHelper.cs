@@ -1,0 +1,34 @@
+using System;
+using System.Linq;
+using System.Net;
+
+namespace Docker.Core
+{
+    /// <summary>
+    /// The addresses that vpnkit hands out, taken from the subnet in the settings: the gateway is its
+    /// first address, the host the second, and the guests get the third up to the last usable one.
+    /// </summary>
+    public class IpHelper
+    {
+        public string VpnkitGatewayIp(Settings settings) => Address(settings, network => network + 1);
+        public string VpnkitHostIp(Settings settings) => Address(settings, network => network + 2);
+        public string VpnkitLowestIp(Settings settings) => Address(settings, network => network + 3);
+
+        public string VpnkitHighestIp(Settings settings)
+        {
+            var prefixLength = int.Parse(settings.VpnKitCidr.Split('/')[1]);
+            return Address(settings, network => network + (uint)((1L << (32 - prefixLength)) - 2));
+        }
+
+        private static string Address(Settings settings, Func<uint, uint> fromNetwork)
+        {
+            var parts = settings.VpnKitCidr.Split('/');
+            var prefixLength = int.Parse(parts[1]);
+            var mask = prefixLength == 0 ? 0u : uint.MaxValue << (32 - prefixLength);
+            var bytes = IPAddress.Parse(parts[0]).GetAddressBytes();
+            var network = (uint)(bytes[0] << 24 | bytes[1] << 16 | bytes[2] << 8 | bytes[3]) & mask;
+            var address = fromNetwork(network);
+            return new IPAddress(BitConverter.GetBytes(address).Reverse().ToArray()).ToString();
+        }
+    }
+}
