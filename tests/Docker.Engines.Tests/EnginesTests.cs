@@ -29,6 +29,7 @@ namespace Docker.Engines.Tests
             Assert.Equal(1, _world.Tutorial.Shows);
             Assert.True(_world.Settings.Get().DisplayedTutorial);
             Assert.Contains(AnalyticEvents.TutorialOnboardingSteps, _world.Analytics.Tracked);
+            World.HelperLog("com.docker.proxy");
 
             await _world.Engines.StartAsync();
 
