@@ -1,24 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Docker.ApiServices.StateMachines;
+using Docker.Stubs.Hosts;
 using Xunit;
 
 namespace Docker.Engines.Tests
 {
     public class EngineStateMachineTests
     {
-        private class Sink : IEngineStateChangeSink
-        {
-            public readonly List<string> States = new List<string>();
-
-            public void Post(IEngineStateMachine stateMachine, EngineState state)
-            {
-                lock (States) States.Add(state.GetType().Name);
-            }
-        }
-
         private class TestEngine : NoopEngine, IContainerEngine
         {
             public readonly List<string> Calls = new List<string>();
@@ -45,9 +37,11 @@ namespace Docker.Engines.Tests
             }
         }
 
-        private readonly Sink _sink = new Sink();
+        private readonly EngineStateChangeSink _sink = new EngineStateChangeSink();
         private readonly TestEngine _engine = new TestEngine();
         private readonly EngineStateMachine _machine;
+
+        private string[] States => _sink.Posts.Select(p => p.State.GetType().Name).ToArray();
 
         public EngineStateMachineTests()
         {
@@ -63,7 +57,7 @@ namespace Docker.Engines.Tests
 
             Assert.True(_machine.CurrentState is RunningState);
             Assert.Equal(new[] { "preconditions", "start" }, _engine.Calls);
-            Assert.Equal(new[] { "StartingState", "RunningState" }, _sink.States);
+            Assert.Equal(new[] { "StartingState", "RunningState" }, States);
         }
 
         [Fact]
@@ -75,7 +69,7 @@ namespace Docker.Engines.Tests
 
             Assert.Equal("boom", e.Message);
             Assert.Same(e, Assert.IsType<FailedState>(_machine.CurrentState).Error);
-            Assert.Equal(new[] { "StartingState", "FailedState" }, _sink.States);
+            Assert.Equal(new[] { "StartingState", "FailedState" }, States);
         }
 
         [Fact]
@@ -92,7 +86,7 @@ namespace Docker.Engines.Tests
             await Assert.ThrowsAnyAsync<OperationCanceledException>(async () => await starting);
             Assert.True(_machine.CurrentState is StoppedState);
             Assert.Equal(new[] { "preconditions", "start", "stop" }, _engine.Calls);
-            Assert.Equal(new[] { "StartingState", "FailedState", "StoppingState", "StoppedState" }, _sink.States);
+            Assert.Equal(new[] { "StartingState", "FailedState", "StoppingState", "StoppedState" }, States);
         }
     }
 }

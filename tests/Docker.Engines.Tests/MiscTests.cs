@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Docker.ApiServices.StateMachines;
+using Docker.Stubs.Hosts;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Xunit;
@@ -50,7 +51,7 @@ namespace Docker.Engines.Tests
         public async System.Threading.Tasks.Task NoopEngineRunsAndStopsAtOnce()
         {
             var engine = new NoopLinuxWSL2Engine();
-            var machine = new EngineStateMachine(engine, new NullSink());
+            var machine = new EngineStateMachine(engine, new EngineStateChangeSink());
 
             await machine.StartAsync();
             Assert.True(machine.CurrentState is RunningState);
@@ -58,13 +59,6 @@ namespace Docker.Engines.Tests
 
             Assert.True(machine.CurrentState is StoppedState);
             Assert.Equal(EngineType.Other, engine.Type);
-        }
-
-        private class NullSink : IEngineStateChangeSink
-        {
-            public void Post(IEngineStateMachine stateMachine, EngineState state)
-            {
-            }
         }
     }
 }

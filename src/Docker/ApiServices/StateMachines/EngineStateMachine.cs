@@ -47,34 +47,14 @@ namespace Docker.ApiServices.StateMachines
             }
         }
 
-        public async Task StopAsync()
+        public Task StopAsync()
         {
-            // Cancelled before waiting, so that a start under way gives way to the stop.
-            Interlocked.Exchange(ref _startCancellation, new CancellationTokenSource()).Cancel();
-            await _transitionLock.WaitAsync().ConfigureAwait(false);
-            try
-            {
-                await StopEngineAsync().ConfigureAwait(false);
-            }
-            finally
-            {
-                _transitionLock.Release();
-            }
+            return StopThenAsync(() => Task.CompletedTask);
         }
 
-        public async Task DestroyAsync(bool keepData)
+        public Task DestroyAsync(bool keepData)
         {
-            Interlocked.Exchange(ref _startCancellation, new CancellationTokenSource()).Cancel();
-            await _transitionLock.WaitAsync().ConfigureAwait(false);
-            try
-            {
-                await StopEngineAsync().ConfigureAwait(false);
-                await _engine.DoDestroyAsync(keepData).ConfigureAwait(false);
-            }
-            finally
-            {
-                _transitionLock.Release();
-            }
+            return StopThenAsync(() => _engine.DoDestroyAsync(keepData));
         }
 
         public void StartProxy()
@@ -82,11 +62,28 @@ namespace Docker.ApiServices.StateMachines
             _engine.StartProxy();
         }
 
-        private Task StopEngineAsync()
+        /// <summary>
+        /// Stops the engine unless it is stopped, then runs what follows, within one transition.
+        /// </summary>
+        private async Task StopThenAsync(Func<Task> then)
         {
-            if (_currentState is StoppedState) return Task.CompletedTask;
-            return TransitionAsync(transition => new StoppingState(transition),
-                () => _engine.DoStopAsync(CancellationToken.None), new StoppedState());
+            // Cancelled before waiting, so that a start under way gives way to the stop.
+            Interlocked.Exchange(ref _startCancellation, new CancellationTokenSource()).Cancel();
+            await _transitionLock.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                if (!(_currentState is StoppedState))
+                {
+                    await TransitionAsync(transition => new StoppingState(transition),
+                        () => _engine.DoStopAsync(CancellationToken.None), new StoppedState()).ConfigureAwait(false);
+                }
+
+                await then().ConfigureAwait(false);
+            }
+            finally
+            {
+                _transitionLock.Release();
+            }
         }
 
         /// <summary>
