@@ -27,17 +27,6 @@ namespace Docker.Stubs.Hosts
 
         public int Resumes => Volatile.Read(ref _resumes);
 
-        public bool Running
-        {
-            get
-            {
-                lock (_lock)
-                {
-                    return _listening != null;
-                }
-            }
-        }
-
         public void Start()
         {
             lock (_lock)

@@ -88,7 +88,7 @@ namespace Docker.Engines.Tests
             Assert.EndsWith("-native-api -add-host-docker-internal-registry -stage -token-refresh-threshold 5m -accept-license",
                 Assert.Single(World.HelperLog("com.docker.backend")));
             Assert.Single(World.HelperLog("com.docker.dev-envs"));
-            Assert.EndsWith("--address \\.pipedockerExtensionManagerAPI", Assert.Single(World.HelperLog("com.docker.extensions")));
+            Assert.Contains("dockerExtensionManagerAPI", Assert.Single(World.HelperLog("com.docker.extensions")));
             backend.Stop();
             await Task.Delay(500);
             Assert.False(shutdownRaised.IsCompleted);

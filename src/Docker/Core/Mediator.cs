@@ -23,13 +23,13 @@ namespace Docker.Core
 
         public void Raise(T value)
         {
-            AsyncEvent<T> previous;
+            AsyncEvent<T> previous, next;
             lock (_lock)
             {
                 previous = _current;
-                _current = new AsyncEvent<T>(value);
+                _current = next = new AsyncEvent<T>(value);
             }
-            previous.SetNext(_current);
+            previous.SetNext(next);
         }
 
         public AsyncEventStream<T> ToAsyncEventStream()
