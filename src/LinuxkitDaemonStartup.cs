@@ -45,13 +45,14 @@ namespace Docker.Engines
             }
             // The timeout covers only the arrival of the next status. Any later wait in
             // _dockerDaemonChecker is not bounded by it.
-            var timeoutTask = Task.Delay(timeout);
+            var timeoutTask = Task.Delay(timeout, cancellationToken);
             var tasks = new List<Task> { currentLinuxStatus.Next, timeoutTask };
             if (wslDistroTask != null)
             {
                 tasks.Add(wslDistroTask);
             }
             var doneTask = await Task.WhenAny(tasks).ConfigureAwait(false);
+            cancellationToken.ThrowIfCancellationRequested();
             // If wslDistroTask is null it never equals doneTask, so this check does nothing
             // without a distro.
             if (doneTask == wslDistroTask)

@@ -34,7 +34,8 @@ namespace Docker.Engines
         /// <summary>
         /// Starts a long-running task that calls callback after every value change under HKCU\key,
         /// excluding subkeys, for the life of the process. If the key is missing, nothing is
-        /// watched and callback is never called.
+        /// watched and callback is never called; if the key is deleted or the notification call
+        /// fails, watching ends.
         /// </summary>
         public static void HandleRegistryKeyChange(string key, Action callback)
         {
@@ -49,7 +50,7 @@ namespace Docker.Engines
                         // With asynchronous set to false this call blocks until a value is set.
                         // The registration covers only one change, so it is made again on each
                         // pass through the loop.
-                        RegNotifyChangeKeyValue(regKey.Handle.DangerousGetHandle(), false, REG_NOTIFY_CHANGE.LAST_SET, IntPtr.Zero, false);
+                        if (RegNotifyChangeKeyValue(regKey.Handle.DangerousGetHandle(), false, REG_NOTIFY_CHANGE.LAST_SET, IntPtr.Zero, false) != 0) return;
                         // The callback runs on the watcher thread. It has to return before the
                         // next change can be picked up.
                         callback();

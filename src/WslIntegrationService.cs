@@ -70,13 +70,14 @@ namespace Docker.Engines
         }
 
         /// <summary>
-        /// When start is false, agents are only created and registered, and StartAsync runs them
-        /// itself. When it is true, new agents run straight away and get credentials first if the
-        /// cluster is running.
+        /// When start is false, agents are only created, registered and returned, and StartAsync
+        /// runs them itself. When it is true, new agents run straight away and get credentials
+        /// first if the cluster is running.
         /// </summary>
-        private async Task SyncAgentsAsync(bool start)
+        private async Task<List<WslIntegrationAgent>> SyncAgentsAsync(bool start)
         {
             HashSet<string> desiredDistros = await GetDesiredDistrosAsync();
+            var newAgents = new List<WslIntegrationAgent>();
 
             lock (_agents)
             {
@@ -122,6 +123,7 @@ namespace Docker.Engines
                                 _cliOptionsLoader,
                                 _systemShutdownCTS);
                             _agents[desiredDistroName] = agent;
+                            newAgents.Add(agent);
                             if (start)
                             {
                                 if (mergeKubeConfig)
@@ -135,6 +137,8 @@ namespace Docker.Engines
                     }
                 }
             }
+
+            return newAgents;
         }
 
         /// <summary>
@@ -181,22 +185,23 @@ namespace Docker.Engines
             _ = _defaultDistroMediator.Register(OnDefaultDistroChanged, cancellationToken);
             _ = _distroResourcesMediator.Register(OnSelectedDistrosChanged, cancellationToken);
 
-            await SyncAgentsAsync(start: false).ConfigureAwait(false);
+            // Agents that a resync has already started are not in this list, so none runs twice.
+            var newAgents = await SyncAgentsAsync(start: false).ConfigureAwait(false);
             List<(Task agentCompletedTask, Task distroReadyTask)> waitList = new List<(Task agentCompletedTask, Task distroReadyTask)>();
             lock (_agents)
             {
                 var mergeKubeConfig = MustMergeKubeConfig();
-                foreach (var pair in _agents)
+                foreach (var agent in newAgents)
                 {
-                    var result = pair.Value.RunAsync();
+                    var result = agent.RunAsync();
                     if (mergeKubeConfig)
                     {
-                        pair.Value.MergeKubeConfig();
+                        agent.MergeKubeConfig();
                     }
 
                     // Each wait pairs the agent's run task with the readiness probe, so startup
                     // does not block on a helper that has already exited.
-                    waitList.Add((result, WaitForDistroReadyAsync(pair.Key, cancellationToken)));
+                    waitList.Add((result, WaitForDistroReadyAsync(agent.DistroName, cancellationToken)));
                 }
             }
 
