@@ -39,7 +39,7 @@ namespace Docker.Engines
         /// </summary>
         public static void HandleRegistryKeyChange(string key, Action callback)
         {
-            var notifyPolicyChangeTask = new Task(() =>
+            var notifyKeyChangeTask = new Task(() =>
             {
                 using (var regKey = Registry.CurrentUser.OpenSubKey(key))
                 {
@@ -57,7 +57,7 @@ namespace Docker.Engines
                     }
                 }
             }, TaskCreationOptions.LongRunning);
-            notifyPolicyChangeTask.Start();
+            notifyKeyChangeTask.Start();
         }
     }
 }

@@ -193,7 +193,7 @@ namespace Docker.Engines
                 var mergeKubeConfig = MustMergeKubeConfig();
                 foreach (var agent in newAgents)
                 {
-                    var result = agent.RunAsync();
+                    var runTask = agent.RunAsync();
                     if (mergeKubeConfig)
                     {
                         agent.MergeKubeConfig();
@@ -201,7 +201,7 @@ namespace Docker.Engines
 
                     // Each wait pairs the agent's run task with the readiness probe, so startup
                     // does not block on a helper that has already exited.
-                    waitList.Add((result, WaitForDistroReadyAsync(agent.DistroName, cancellationToken)));
+                    waitList.Add((runTask, WaitForDistroReadyAsync(agent.DistroName, cancellationToken)));
                 }
             }
 

@@ -21,12 +21,12 @@ namespace Docker.Engines.ManagedProcesses
         }
         public void Start(Settings settings)
         {
-            string gtwFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Docker", "http_proxy.json");
+            string httpProxyFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Docker", "http_proxy.json");
             var ipHelper = new IpHelper();
 
             // The diagnostics pipe named here must match the name DownloadLogs connects to. The
             // proxy file path is quoted because it may contain spaces.
-            var arguments = $@"--ethernet \\.\pipe\dockerVpnkit --port-max-idle-time {settings.VpnKitMaxPortIdleTime} --hosts """" --http ""{gtwFile}"" --diagnostics \\.\pipe\dockerVpnKitDiagnostics"
+            var arguments = $@"--ethernet \\.\pipe\dockerVpnkit --port-max-idle-time {settings.VpnKitMaxPortIdleTime} --hosts """" --http ""{httpProxyFile}"" --diagnostics \\.\pipe\dockerVpnKitDiagnostics"
                       + $" --listen-backlog 32 --gateway-ip {ipHelper.VpnkitGatewayIp(settings)} --host-ip {ipHelper.VpnkitHostIp(settings)} --lowest-ip {ipHelper.VpnkitLowestIp(settings)} --highest-ip {ipHelper.VpnkitHighestIp(settings)}";
 
             _process.Start(arguments, null, null);

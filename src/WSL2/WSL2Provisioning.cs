@@ -93,12 +93,12 @@ namespace Docker.Engines.WSL2
                     .ConfigureAwait(continueOnCapturedContext: false);
                 // Stamps the freshly imported distro so the next start sees it as up to date and
                 // skips re-importing it.
-                WslShortLivedCommandResult WSLSetBootstrapCommand = await _wslCommand.RunShortLivedAsync(
+                WslShortLivedCommandResult setVersionResult = await _wslCommand.RunShortLivedAsync(
                         "-d docker-desktop -u root -e wsl-bootstrap version set \"" + this.ExpectedBootstrapVersion + "\"",
                         null
                     )
                     .ConfigureAwait(continueOnCapturedContext: false);
-                WSLSetBootstrapCommand.LogAndThrowIfUnexpectedExitCode("Failed to set version to docker-desktop: ",
+                setVersionResult.LogAndThrowIfUnexpectedExitCode("Failed to set version to docker-desktop: ",
                     _logger);
             }
 
