@@ -95,10 +95,8 @@ namespace Docker.Engines
                 _logger.Info("Host has resumed. In most cases the VM clock will successfully track the host clock.");
                 try
                 {
-                    // This source is never cancelled, so the call ends only when it completes or
-                    // throws.
-                    var cts = new CancellationTokenSource();
-                    await _lifecycleClient.VMResumeAsync(cts.Token);
+                    // Nothing cancels this call, so it ends only when it completes or throws.
+                    await _lifecycleClient.VMResumeAsync(CancellationToken.None);
                 }
                 catch (IOException ex)
                 {

@@ -69,11 +69,8 @@ namespace Docker.Engines
                 await _backendAPI.StartWindowsContainersAsync(settings, daemonOptions, Paths.DockerCertsdDirectory, cancellationToken).ConfigureAwait(false);
                 StartProxy();
                 // Polls the backend until the Windows containers service answers as running.
-                await _daemonChecker.WaitAsync(async () =>
-                {
-                    var alive = await _backendAPI.IsWindowsContainersServiceRunningAsync(cancellationToken);
-                    return alive;
-                }, cancellationToken).ConfigureAwait(false);
+                await _daemonChecker.WaitAsync(() => _backendAPI.IsWindowsContainersServiceRunningAsync(cancellationToken),
+                    cancellationToken).ConfigureAwait(false);
                 await SendState("running");
             }
             catch

@@ -174,8 +174,7 @@ namespace Docker.Engines
                 }
             }
 
-            var shouldRestart = await _wslIntegrationPrompt.ShowProxyShutdownToastAsync(processResult.ExitCode, DistroName);
-            return shouldRestart;
+            return await _wslIntegrationPrompt.ShowProxyShutdownToastAsync(processResult.ExitCode, DistroName);
         }
 
         public void Kill()

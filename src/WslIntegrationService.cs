@@ -321,13 +321,11 @@ namespace Docker.Engines
 
         private HttpClient CreateCrossDistroHttpClient()
         {
-            var handler = new NamedPipeHttpClientBuilder("dockerWSLCrossDistroService")
+            return new NamedPipeHttpClientBuilder("dockerWSLCrossDistroService")
                 .WithLogger(new LoggerAdapter(_logger))
                 .WithDelegatingHandler(new Client(nameof(WslIntegrationService), "WSLCrossDistroService"))
                 .WithNamedPipeConnectionTimeout(TimeSpan.FromSeconds(10))
                 .Build();
-
-            return handler;
         }
     }
 }

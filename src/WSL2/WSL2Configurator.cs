@@ -7,14 +7,11 @@ namespace Docker.Engines.WSL2
     {
         public WSL2Configuration PrepareConfiguration(Settings settings)
         {
-            string baseImageIso = Paths.WslBaseLinuxkitIso;
-            string additionalArgs = string.Empty;
-            string cliIso = Paths.WslCLIIso;
             return new WSL2Configuration
             {
-                AdditionalArgs = additionalArgs,
-                BaseImageIso = ToWslPath(baseImageIso),
-                CliIso = ToWslPath(cliIso),
+                AdditionalArgs = string.Empty,
+                BaseImageIso = ToWslPath(Paths.WslBaseLinuxkitIso),
+                CliIso = ToWslPath(Paths.WslCLIIso),
             };
         }
 

@@ -85,11 +85,10 @@ namespace Docker.Engines.WSL2
             bool upToDate = await UnregisterMainDistroIfNotUpToDateAsync(distros);
             if (!upToDate)
             {
-                string mainDir = Paths.DefaultWslDistroDir;
                 await DeployDistroAsync(
                         "docker-desktop",
                         Paths.WslBootstrappingDistroPath,
-                        mainDir)
+                        Paths.DefaultWslDistroDir)
                     .ConfigureAwait(continueOnCapturedContext: false);
                 // Stamps the freshly imported distro so the next start sees it as up to date and
                 // skips re-importing it.
