@@ -19,7 +19,7 @@ namespace Docker.Engines
         [JsonProperty("current_action_start")]
         public DateTime CurrentActionStart { get; set; }
         [JsonProperty("error")]
-        public string Error { get; set; } = null;
+        public string Error { get; set; }
 
         public override string ToString()
         {

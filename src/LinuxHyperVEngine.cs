@@ -198,7 +198,7 @@ namespace Docker.Engines
 
         private async Task SendState(string state)
         {
-            await _goBackendClient.PushEventAsync(new Core.GoBackend.Event { Content = $"LinuxHyperVEngine sent docker state {state}", Docker = state });
+            await _goBackendClient.PushEventAsync(new Event { Content = $"LinuxHyperVEngine sent docker state {state}", Docker = state });
         }
     }
 }

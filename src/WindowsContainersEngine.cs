@@ -113,7 +113,7 @@ namespace Docker.Engines
             if (result.NotAvailable.Any())
             {
                 _logger.Error("Feature(s) not available: " + string.Join(", ", result.NotAvailable.Select(f => f.Name)));
-                throw new Core.Backend.BackendQuitException("Windows containers are not supported by your Windows version. Check documentation for minimum requirements");
+                throw new BackendQuitException("Windows containers are not supported by your Windows version. Check documentation for minimum requirements");
             }
             if (result.NotEnabled.Any())
             {
@@ -149,7 +149,7 @@ namespace Docker.Engines
 
         private async Task SendState(string state)
         {
-            await _goBackendClient.PushEventAsync(new Core.GoBackend.Event { Content = $"WindowsContainersEngine sent docker state {state}", Docker = state });
+            await _goBackendClient.PushEventAsync(new Event { Content = $"WindowsContainersEngine sent docker state {state}", Docker = state });
         }
     }
 }

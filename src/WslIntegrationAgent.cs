@@ -41,7 +41,7 @@ namespace Docker.Engines
             _wslIntegrationPrompt = wslIntegrationPrompt;
             _cliOptionsLoader = cliOptionsLoader;
             // Linked to system shutdown, so either Kill or shutdown ends the run loop.
-            _cts = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[] { systemShutdownCts.Token });
+            _cts = CancellationTokenSource.CreateLinkedTokenSource(systemShutdownCts.Token);
             _logger = new Logger($"com.docker.wsl-distro-proxy.exe for {distroName}");
         }
 
@@ -205,7 +205,7 @@ namespace Docker.Engines
             _ = _cmd.Run(Paths.WslDistroProxy, $@"--distro-name ""{DistroName}"" --kill", 0);
         }
 
-        private enum KnownExitCodes : int
+        private enum KnownExitCodes
         {
             ExitSetupGroups = 2,
             ExitEnableCrossDistro = 3,

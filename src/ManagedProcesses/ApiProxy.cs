@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Docker.Core;
 
 namespace Docker.Engines.ManagedProcesses
@@ -46,7 +47,7 @@ namespace Docker.Engines.ManagedProcesses
         {
             // Only the VM mode sets HOME for the proxy, pointing it at the user profile.
             var home = Paths.FullPath(Paths.UserProfile);
-            var envVar = new System.Collections.Generic.Dictionary<string, string>
+            var envVar = new Dictionary<string, string>
             {
                 { "HOME", home }
             };

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Docker.Core;
 
 namespace Docker.Engines.ManagedProcesses
@@ -70,7 +71,7 @@ namespace Docker.Engines.ManagedProcesses
             }
 
             // The backend must start; a failure here propagates and leaves _started false.
-            _backendProcess.Start(_args, envVar: new System.Collections.Generic.Dictionary<string, string>
+            _backendProcess.Start(_args, envVar: new Dictionary<string, string>
             {
                 { "GRPC_GO_LOG_SEVERITY_LEVEL", "info" },
                 { "GRPC_GO_LOG_VERBOSITY_LEVEL", "99" }

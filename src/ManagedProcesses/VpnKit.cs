@@ -3,7 +3,6 @@ using Docker.Core.Pipe;
 using System;
 using System.IO;
 using System.IO.Pipes;
-using Docker.Core.Di;
 
 namespace Docker.Engines.ManagedProcesses
 {

@@ -1,5 +1,4 @@
 using Docker.Core;
-using Docker.Core.Di;
 
 namespace Docker.Engines.ManagedProcesses
 {
